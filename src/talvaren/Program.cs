@@ -9,7 +9,7 @@ namespace ModsCollection
     class Program
     {
         private const string CurrentVersion = "1.0.4.12";
-        private const string VersionUrl = "https://mods.example/api.json";
+        private static readonly string VersionUrl = Environment.GetEnvironmentVariable("MODSCOLLECTION_API_URL") ?? "https://mods.example/api.json";
 
         static async Task Main(string[] args)
         {
@@ -529,7 +529,7 @@ namespace ModsCollection
 
         static async Task<bool> InstallBepInExPackAsync(string gameDir)
         {
-            const string bepInExPackUrl = "https://thunderstore.io/package/download/BepInEx/BepInExPack/5.4.2100/";
+            var bepInExPackUrl = Environment.GetEnvironmentVariable("MODSCOLLECTION_BEPINEX_URL") ?? "https://thunderstore.io/package/download/BepInEx/BepInExPack/5.4.2100/";
             var tempPath = Path.Combine(Path.GetTempPath(), "REPO_BepInExPack_" + Guid.NewGuid());
             Directory.CreateDirectory(tempPath);
 
