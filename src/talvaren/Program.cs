@@ -502,8 +502,7 @@ namespace ModsCollection
             }
 
             // Способ 3: Assembly location
-            var assemblyLocation = Assembly.GetExecutingAssembly().Location;
-            return assemblyLocation;
+            return Assembly.GetExecutingAssembly().Location;
         }
 
         static bool IsNewerVersion(string latest, string current)
